@@ -91,7 +91,8 @@ namespace Morph2
 			// A missing file is ignored, and the form keeps its current image and size.
 			if (File.Exists(sFile))
 			{
-				this.picBx.Image = Image.FromFile(sFile);
+				// A copy, since Mono's PictureBox leaves a BMP or JPEG file's own image unpainted.
+				this.picBx.Image = new Bitmap(Image.FromFile(sFile));
 				this.sFilename = sFile;
 				//adjust the physical size of the window to fit the image exactly
 				Rectangle client0 = this.ClientRectangle;
