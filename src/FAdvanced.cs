@@ -156,6 +156,11 @@ namespace Morph2
 																	0,
 																	0,
 																	0});
+			this.nudRate.Minimum = new System.Decimal(new int[] {
+																	1,
+																	0,
+																	0,
+																	0});
 			this.nudRate.Name = "nudRate";
 			this.nudRate.Size = new System.Drawing.Size(48, 20);
 			this.nudRate.TabIndex = 14;

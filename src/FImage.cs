@@ -234,7 +234,7 @@ namespace Morph2
 					{
 						if (this.Lines.Line(i).p.Hit(e.X, e.Y))
 						{
-							this.vSelected = this.Lines.Line(i).p;
+							this.vSelected = this.Lines.Line(i).p.Clone();
 							// Setting i past Count ends the loop. i ends equal to Count only when
 							// no endpoint was hit.
 							i = (this.Lines.Count() + 1);

@@ -903,8 +903,7 @@ namespace Morph2
       
       initINT();
       bPaused = true;
-      // One frame per timer tick; at the default 8 fps this is 125 ms. A frame rate of 0 would
-      // divide by zero.
+      // One frame per timer tick; at the default 8 fps this is 125 ms.
       timPlay.Interval =  1000/(int)iFrameRate;
       timPlay.Enabled= true;
       this.Cursor = Cursors.WaitCursor;

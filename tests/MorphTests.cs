@@ -167,18 +167,18 @@ namespace Morph2.Tests
       Mouse(frmSRC, "picBx_MouseDown", MouseButtons.Left, 10, 10);
       Assert.Equal(3, frmSRC.Lines.Count());
 
-      // a right drag of B in Destination moves both ends that stand there, and only there
-      Mouse(frmDST, "picBx_MouseDown", MouseButtons.Right, 51, 9);
+      // a right drag of A in Destination moves both ends that stand there, and only there
+      Mouse(frmDST, "picBx_MouseDown", MouseButtons.Right, 11, 9);
       Mouse(frmDST, "picBx_MouseMove", MouseButtons.Right, 30, 70);
-      Assert.Equal("10 10 30 70", frmDST.Lines.Line(0).ToString());
-      Assert.Equal("30 70 50 50", frmDST.Lines.Line(1).ToString());
+      Assert.Equal("30 70 50 10", frmDST.Lines.Line(0).ToString());
+      Assert.Equal("50 50 30 70", frmDST.Lines.Line(2).ToString());
       Assert.Equal("10 10 50 10", frmSRC.Lines.Line(0).ToString());
 
       // Cut removes the selected point's lines from both images
       frmDST.Cut();
       Assert.Equal(1, frmSRC.Lines.Count());
       Assert.Equal(1, frmDST.Lines.Count());
-      Assert.Equal("50 50 10 10", frmSRC.Lines.Line(0).ToString());
+      Assert.Equal("50 10 50 50", frmSRC.Lines.Line(0).ToString());
     }
 
     [Fact]
