@@ -29,7 +29,7 @@ namespace Morph2
 		/// </summary>
 		public int Frames = 1;
 		public int FrameRate = 2;
-		public int Blend = 5;
+		public int Blend = 10;
 		public int ImageType = 1;
 
 		private System.ComponentModel.Container components = null;

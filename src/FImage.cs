@@ -92,7 +92,9 @@ namespace Morph2
 			if (File.Exists(sFile))
 			{
 				// A copy, since Mono's PictureBox leaves a BMP or JPEG file's own image unpainted.
-				this.picBx.Image = new Bitmap(Image.FromFile(sFile));
+				Image imFile = Image.FromFile(sFile);
+				this.picBx.Image = new Bitmap(imFile);
+				imFile.Dispose();
 				this.sFilename = sFile;
 				//adjust the physical size of the window to fit the image exactly
 				Rectangle client0 = this.ClientRectangle;
@@ -120,21 +122,28 @@ namespace Morph2
 		/// SaveImage -> Saves the image to a specified file. Must specify filename with the extension to determine
 		/// the correct image format.
 		/// <param name="sFile">The filename to save to.
-		public void SaveImage(string sFile)
+		public bool SaveImage(string sFile)
 		{
+			// Only the last three characters choose the format. Names shorter than three
+			// characters throw. Any other ending, or a window with no image, writes nothing,
+			// leaves an existing file as it was and returns false.
+			string sExt = sFile.Substring(sFile.Length-3, 3).ToUpper();
+			if ((this.picBx.Image == null) || (Array.IndexOf(new string[] {"BMP", "GIF", "PNG", "JPG"}, sExt) < 0))
+			{
+				return false;
+			}
 			if (File.Exists(sFile))
 			{
 				File.Delete(sFile);
 			}
-			// Only the last three characters choose the format. Names shorter than three
-			// characters throw, and any other ending writes nothing.
-			switch(sFile.Substring(sFile.Length-3, 3).ToUpper())
+			switch(sExt)
 			{
-				case "BMP": this.picBx.Image.Save(sFile, ImageFormat.Bmp); return;
-				case "GIF": this.picBx.Image.Save(sFile, ImageFormat.Gif); return;
-				case "PNG": this.picBx.Image.Save(sFile, ImageFormat.Png); return;
-				case "JPG": this.picBx.Image.Save(sFile, ImageFormat.Jpeg); return;
+				case "BMP": this.picBx.Image.Save(sFile, ImageFormat.Bmp); break;
+				case "GIF": this.picBx.Image.Save(sFile, ImageFormat.Gif); break;
+				case "PNG": this.picBx.Image.Save(sFile, ImageFormat.Png); break;
+				case "JPG": this.picBx.Image.Save(sFile, ImageFormat.Jpeg); break;
 			}
+			return true;
 		}
 		/// <summary>
 		/// AddLine -> Adds a line to this image's List of lines.
@@ -185,8 +194,8 @@ namespace Morph2
 		{
 			if (bHasUI)
 			{
-				Pen bluePen  = new Pen (Color.ForestGreen);
-				Pen redPen   = new Pen (Color.DodgerBlue);
+				Pen bluePen  = Pens.ForestGreen;
+				Pen redPen   = Pens.DodgerBlue;
 				Point p      = new Point(0, 0);
 				Point q      = new Point(0, 0);
 
@@ -205,7 +214,7 @@ namespace Morph2
 				if(vSelected != null)
 				{
 					// Drawn after the lines so the selected point shows on top.
-					e.Graphics.DrawRectangle(new Pen(Color.Firebrick), (int)this.vSelected.x - 1, (int)this.vSelected.y - 1, 3, 3);
+					e.Graphics.DrawRectangle(Pens.Firebrick, (int)this.vSelected.x - 1, (int)this.vSelected.y - 1, 3, 3);
 				}
 			}
 		}

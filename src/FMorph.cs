@@ -623,6 +623,12 @@ namespace Morph2
 
     private void menuMorphBlend_Click(object sender, System.EventArgs e)
     {
+      // imageMorph needs both images; Distort and Advanced check the same.
+      if ((frmSRC.sFilename.Length == 0) || (frmDST.sFilename.Length == 0))
+      {
+        stsBar.Text = "Load source and destination images.";
+        return;
+      }
       initINT();
       // blend images based on point interpolation
       morphMain(1, 1.0);
@@ -829,7 +835,11 @@ namespace Morph2
         }
       }
 
+      bmSource.Dispose();
+      bmDestination.Dispose();
+      Image imOld = frmINT.picBx.Image;
       frmINT.picBx.Image = bmInterpolated;
+      imOld.Dispose();
       frmINT.picBx.Refresh();
     }
 
@@ -858,6 +868,11 @@ namespace Morph2
 
     private void menuMorphDistort_Click(object sender, System.EventArgs e)
     {
+      if ((frmSRC.sFilename.Length == 0) || (frmDST.sFilename.Length == 0))
+      {
+        stsBar.Text = "Load source and destination images.";
+        return;
+      }
       initINT();
       // distort image based on points
       morphMain(1, 0.0);
@@ -867,13 +882,11 @@ namespace Morph2
     private void menuMorphAdvanced_Click(object sender, System.EventArgs e)
     {
       FAdvanced dlgAdvanced = new FAdvanced();
-      if ((dlgAdvanced.ShowDialog() == DialogResult.OK) && (frmSRC.sFilename.Length > 0))
+      if ((dlgAdvanced.ShowDialog() == DialogResult.OK) && (frmSRC.sFilename.Length > 0) && (frmDST.sFilename.Length > 0))
       {
-        // save current options
-        SaveOptions();
-
         // set morph controls
         initINT();
+        iFrames = dlgAdvanced.Frames;
         iFrameRate = (uint)dlgAdvanced.FrameRate;
         // Type 0 selects bitmap files, any other value JPEG.
         if (dlgAdvanced.ImageType == 0)
@@ -885,6 +898,9 @@ namespace Morph2
           sImageExt = ".jpg";
         }
 
+        // save current options
+        SaveOptions();
+
         // morph
         morphMain(dlgAdvanced.Frames, dlgAdvanced.Blend/10.0);
 
@@ -892,7 +908,7 @@ namespace Morph2
       }
       else
       {
-        stsBar.Text = "Cancelled advanced morph. (No source loaded?)";
+        stsBar.Text = "Cancelled advanced morph. (No source or destination loaded?)";
       }
       dlgAdvanced.Dispose();
     }
@@ -972,8 +988,14 @@ namespace Morph2
         if (dlgSave.FileName.Length > 0)
         {
           this.Cursor = Cursors.WaitCursor;
-          ((FImage)this.ActiveMdiChild).SaveImage(dlgSave.FileName);          
-          stsBar.Text = "Image saved: " + dlgSave.FileName;
+          if (((FImage)this.ActiveMdiChild).SaveImage(dlgSave.FileName))
+          {
+            stsBar.Text = "Image saved: " + dlgSave.FileName;
+          }
+          else
+          {
+            stsBar.Text = "Image not saved: " + dlgSave.FileName;
+          }
           this.Cursor = Cursors.Default;
         }
       }
@@ -1018,6 +1040,7 @@ namespace Morph2
                 bmAVI.SetPixel(x, (iHeight-1)-y, bmCurrent.GetPixel(x, y));
               }
             }
+            bmCurrent.Dispose();
             avi.AddFrame();
             iMorphCount++;
           }
@@ -1035,6 +1058,7 @@ namespace Morph2
                 bmAVI.SetPixel(x, (iHeight-1)-y, bmCurrent.GetPixel(x, y));
               }
             }
+            bmCurrent.Dispose();
             avi.AddFrame();
             iMorphCount--;
           }
@@ -1048,8 +1072,12 @@ namespace Morph2
 
     private void menuEditCopy_Click(object sender, System.EventArgs e)
     {
-      Clipboard.SetDataObject(((FImage)this.ActiveMdiChild).picBx.Image);
-      stsBar.Text = "Image copied to clipboard.";
+      // A window with no image has nothing to copy.
+      if (((FImage)this.ActiveMdiChild).picBx.Image != null)
+      {
+        Clipboard.SetDataObject(((FImage)this.ActiveMdiChild).picBx.Image);
+        stsBar.Text = "Image copied to clipboard.";
+      }
     }
   }
 }

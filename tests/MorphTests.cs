@@ -221,6 +221,36 @@ namespace Morph2.Tests
 
       Call(frmMorph, "menuMorphPlay_Click", null, EventArgs.Empty);
       Assert.Equal(sSource + "1.jpg", Child("frmINT").sFilename);
+
+      // after File > New there are no images to blend
+      Call(frmMorph, "menuFileNew_Click", null, EventArgs.Empty);
+      Call(frmMorph, "menuMorphBlend_Click", null, EventArgs.Empty);
+      Assert.Equal("Load source and destination images.", ((Control)Get(frmMorph, "stsBar")).Text);
+    }
+
+    [Fact]
+    public void SaveImageWritesTheEndingsFormatAndCopyTakesTheActiveImage()
+    {
+      Start();
+      FImage frm = (FImage)frmMorph.ActiveMdiChild;
+      string sKept = Path.Combine(sDir, "kept.png");
+      File.WriteAllText(sKept, "kept");
+      // an empty window writes and copies nothing
+      Assert.False(frm.SaveImage(sKept));
+      Call(frmMorph, "menuEditCopy_Click", null, EventArgs.Empty);
+      Assert.Equal("kept", File.ReadAllText(sKept));
+
+      frm.LoadImage(MakeImage("a.bmp", Color.Red));
+      Assert.True(frm.SaveImage(sKept));
+      Assert.Equal(Color.Red.ToArgb(), Pixel(sKept, 8, 8).ToArgb());
+      Call(frmMorph, "menuEditCopy_Click", null, EventArgs.Empty);
+      Assert.Equal("Image copied to clipboard.", ((Control)Get(frmMorph, "stsBar")).Text);
+
+      // an ending with no format of its own keeps the file there
+      string sJpeg = Path.Combine(sDir, "kept.jpeg");
+      File.WriteAllText(sJpeg, "kept");
+      Assert.False(frm.SaveImage(sJpeg));
+      Assert.Equal("kept", File.ReadAllText(sJpeg));
     }
 
     [Fact]
@@ -263,6 +293,15 @@ namespace Morph2.Tests
     public void AdvancedMakesTheChosenFramesCancelMakesNoneAndExitKeepsTheSettings()
     {
       string sSource = StartWithImages();
+
+      // OK with no destination image makes none
+      Call(frmMorph, "menuFileNew_Click", null, EventArgs.Empty);
+      Child("frmSRC").LoadImage(sSource);
+      AnswerAdvanced(true);
+      Call(frmMorph, "menuMorphAdvanced_Click", null, EventArgs.Empty);
+      Assert.False(File.Exists(sSource + "1.bmp"));
+      Child("frmDST").LoadImage(Path.Combine(sDir, "b.bmp"));
+      frmMorph.AddLine(new Line(new Vec2(3, 3), new Vec2(12, 12)));
 
       AnswerAdvanced(false);
       Call(frmMorph, "menuMorphAdvanced_Click", null, EventArgs.Empty);
