@@ -127,8 +127,15 @@ namespace Morph2
 			// Only the last three characters choose the format. Names shorter than three
 			// characters throw. Any other ending, or a window with no image, writes nothing,
 			// leaves an existing file as it was and returns false.
-			string sExt = sFile.Substring(sFile.Length-3, 3).ToUpper();
-			if ((this.picBx.Image == null) || (Array.IndexOf(new string[] {"BMP", "GIF", "PNG", "JPG"}, sExt) < 0))
+			ImageFormat format = null;
+			switch(sFile.Substring(sFile.Length-3, 3).ToUpper())
+			{
+				case "BMP": format = ImageFormat.Bmp; break;
+				case "GIF": format = ImageFormat.Gif; break;
+				case "PNG": format = ImageFormat.Png; break;
+				case "JPG": format = ImageFormat.Jpeg; break;
+			}
+			if ((format == null) || (this.picBx.Image == null))
 			{
 				return false;
 			}
@@ -136,13 +143,7 @@ namespace Morph2
 			{
 				File.Delete(sFile);
 			}
-			switch(sExt)
-			{
-				case "BMP": this.picBx.Image.Save(sFile, ImageFormat.Bmp); break;
-				case "GIF": this.picBx.Image.Save(sFile, ImageFormat.Gif); break;
-				case "PNG": this.picBx.Image.Save(sFile, ImageFormat.Png); break;
-				case "JPG": this.picBx.Image.Save(sFile, ImageFormat.Jpeg); break;
-			}
+			this.picBx.Image.Save(sFile, format);
 			return true;
 		}
 		/// <summary>
