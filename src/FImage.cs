@@ -12,12 +12,12 @@ namespace Morph2
 	/// </summary>
 	public class FImage : System.Windows.Forms.Form
 	{
-		/// <summary>
-		/// bHasUI turns on line drawing and mouse editing. Without it the box only shows the image.
-		/// </summary>
 		public System.Windows.Forms.PictureBox picBx;
 		public LineList Lines = new LineList();
 		public Vec2 vSelected = null;
+		/// <summary>
+		/// bHasUI turns on line drawing and mouse editing. Without it the box only shows the image.
+		/// </summary>
 		public bool bHasUI = false;
 		public string sFilename = "";
 		private System.ComponentModel.Container components = null;
@@ -98,7 +98,7 @@ namespace Morph2
 				this.sFilename = sFile;
 				//adjust the physical size of the window to fit the image exactly
 				Rectangle client0 = this.ClientRectangle;
-				Rectangle windo0  = this.Bounds;
+				Rectangle window0 = this.Bounds;
 				Rectangle client1 = this.picBx.ClientRectangle;
 				Rectangle host0   = this.picBx.Bounds;
 				// Adds the border overhead to the image size, so the client area fits the image
@@ -111,9 +111,9 @@ namespace Morph2
 				// Read again because the window size below depends on the new box size.
 				host0 = this.picBx.Bounds;
 				this.Bounds       = new Rectangle(
-					windo0.X, windo0.Y, 
-					windo0.Width  - client0.Width  + host0.Width, 
-					windo0.Height - client0.Height + host0.Height
+					window0.X, window0.Y, 
+					window0.Width  - client0.Width  + host0.Width, 
+					window0.Height - client0.Height + host0.Height
 					);
 				//that's it
 			}
@@ -195,8 +195,6 @@ namespace Morph2
 		{
 			if (bHasUI)
 			{
-				Pen bluePen  = Pens.ForestGreen;
-				Pen redPen   = Pens.DodgerBlue;
 				Point p      = new Point(0, 0);
 				Point q      = new Point(0, 0);
 
@@ -207,9 +205,9 @@ namespace Morph2
 					q.X = (int)this.Lines.Line(i).q.x;
 					q.Y = (int)this.Lines.Line(i).q.y;
 
-					e.Graphics.DrawLine(bluePen, p, q);
-					e.Graphics.DrawRectangle(redPen, p.X - 1, p.Y - 1, 3, 3);
-					e.Graphics.DrawRectangle(redPen, q.X - 1, q.Y - 1, 3, 3);
+					e.Graphics.DrawLine(Pens.ForestGreen, p, q);
+					e.Graphics.DrawRectangle(Pens.DodgerBlue, p.X - 1, p.Y - 1, 3, 3);
+					e.Graphics.DrawRectangle(Pens.DodgerBlue, q.X - 1, q.Y - 1, 3, 3);
 				}
 
 				if(vSelected != null)
@@ -226,7 +224,7 @@ namespace Morph2
 			{
 				int i;
 
-				if((int)e.Button == (int)MouseButtons.Left)
+				if(e.Button == MouseButtons.Left)
 				{
 					// With a point already selected, a left click ends a new line there. The click
 					// then becomes the next start, so clicks chain lines.
@@ -238,7 +236,7 @@ namespace Morph2
 
 					vSelected = new Vec2(e.X, e.Y);
 				}
-				else if ((int)e.Button == (int)MouseButtons.Right)
+				else if (e.Button == MouseButtons.Right)
 				{
 					for (i = 0; i < this.Lines.Count(); i++)
 					{
@@ -269,7 +267,7 @@ namespace Morph2
 
 		private void picBx_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
-			if (bHasUI && (int)e.Button == (int)MouseButtons.Right)
+			if (bHasUI && e.Button == MouseButtons.Right)
 			{
 				if(this.vSelected != null)
 				{
