@@ -483,7 +483,7 @@ namespace Morph2
         // Layout: "MRF", product name, then each marker text followed by its data lines; OpenFile
         // relies on these exact marker strings.
         sw.WriteLine("MRF");
-        sw.WriteLine(Application.ProductName.ToString());
+        sw.WriteLine(Application.ProductName);
         sw.WriteLine(C_SOURCE_IMG);
         sw.WriteLine(frmSRC.sFilename);
         sw.WriteLine(C_DESTINATION_IMG);
@@ -515,7 +515,7 @@ namespace Morph2
         // Starts from fresh windows so loaded lines are not appended to the current ones.
         New();
 
-        int listbox = 0;
+        int iSection = 0;
         System.IO.StreamReader sr = System.IO.File.OpenText(sFileName);
         
         string sLine = "";
@@ -527,23 +527,23 @@ namespace Morph2
           switch(sLine)
           {
             case "MRF": // name
-              listbox = 0;
+              iSection = 0;
               continue;
             case C_SOURCE_IMG:
-              listbox = 1;
+              iSection = 1;
               continue;
             case C_DESTINATION_IMG:
-              listbox = 2;
+              iSection = 2;
               continue;
             case C_SOURCE:
-              listbox = 3;
+              iSection = 3;
               continue;
             case C_DESTINATION:
-              listbox = 4;
+              iSection = 4;
               continue;
           }
 
-          switch(listbox)
+          switch(iSection)
           {
             case 1:
               frmSRC.LoadImage(sLine);
@@ -665,8 +665,8 @@ namespace Morph2
       Vec2 vQP = Q.VSub(P);
 
       double dDot = vP.Dot(vQP);
-      double dMag = vQP.Mag() * vQP.Mag();
-      return dDot/dMag;
+      double dMagSquared = vQP.Mag() * vQP.Mag();
+      return dDot/dMagSquared;
     } 
 
     /// <summary>
@@ -679,11 +679,11 @@ namespace Morph2
       // Xp = Pp + u.(Qp - Pp) + vp * Perpendicular(Qp - Pp)/||Qp - Pp||
       Vec2 vQpPp = Qp.VSub(Pp);
       Vec2 vPQpP = vQpPp.Perp();
-      Vec2 vTemp = vPQpP.Scale(v);
+      Vec2 vPerpV = vPQpP.Scale(v);
       double dLength = vQpPp.Mag();
-      Vec2 vTemp1 = vTemp.Scale(1/dLength);
-      Vec2 vTemp2 = vQpPp.Scale(u);
-      return new Vec2(Pp.x+vTemp2.x+vTemp1.x,Pp.y+vTemp2.y+vTemp1.y);
+      Vec2 vAcross = vPerpV.Scale(1/dLength);
+      Vec2 vAlong = vQpPp.Scale(u);
+      return new Vec2(Pp.x+vAlong.x+vAcross.x,Pp.y+vAlong.y+vAcross.y);
     }
 
     private void interpolateLines(int currFrame, int totalFrames)
@@ -729,8 +729,8 @@ namespace Morph2
 
       Vec2 vX = new Vec2(0,0);
 
-      Vec2 accPi = new Vec2(0,0);
-      Vec2 accQi = new Vec2(0,0);
+      Vec2 accSource = new Vec2(0,0);
+      Vec2 accDest = new Vec2(0,0);
 
       for (int x = 0; x < nWidth; ++x)
       {
@@ -741,10 +741,10 @@ namespace Morph2
           vX.x = x;
           vX.y = y; // the destination image x, y
 
-          accPi.x = 0;
-          accPi.y = 0;
-          accQi.x = 0;
-          accQi.y = 0;
+          accSource.x = 0;
+          accSource.y = 0;
+          accDest.x = 0;
+          accDest.y = 0;
 
           double accWeightSum = 0.0;
 
@@ -769,8 +769,8 @@ namespace Morph2
             Vec2 qPiDest = frmDST.Lines.Line(i).q; // destination line endpoint q
             Vec2 pqPiDest = XpCalc(pPiDest, qPiDest, u, v);
 
-            Vec2 diffPi = pqPiSource.VSub(vX); // diff is a easy to understand name for the distance in the source image
-            Vec2 diffQi = pqPiDest.VSub(vX);
+            Vec2 diffSource = pqPiSource.VSub(vX); // offset from the pixel to its point in the source image
+            Vec2 diffDest = pqPiDest.VSub(vX);
 
             // Within the segment (0 < u < 1) distance is |v|; beyond an end it is the distance to
             // that endpoint.
@@ -791,22 +791,22 @@ namespace Morph2
             double weight = Math.Pow((Math.Pow(lineDiff.Mag(), 0.25))/(0.5+dist), 1.25);
             
             // add weight to accumulated v
-            accPi = accPi.VAdd(diffPi.Scale(weight));
-            accQi = accQi.VAdd(diffQi.Scale(weight));
+            accSource = accSource.VAdd(diffSource.Scale(weight));
+            accDest = accDest.VAdd(diffDest.Scale(weight));
 
             // Weight is (length^0.25 / (0.5 + dist))^1.25; the 0.5 keeps it finite when the pixel
             // lies on the line. Example: length 16, dist 0 gives (2/0.5)^1.25 ≈ 5.66.
             accWeightSum = accWeightSum + weight;
 
             // calculate final vectors
-            Vec2 finalPiSource = accPi.Scale(1 / accWeightSum);
+            Vec2 finalSource = accSource.Scale(1 / accWeightSum);
             // The average covers only the lines seen so far, so sx..dy are final only after the
             // last line.
-            Vec2 finalQiDest = accQi.Scale(1 / accWeightSum);
+            Vec2 finalDest = accDest.Scale(1 / accWeightSum);
 
             // get next ending points
-            pqPiSource = vX.VAdd(finalPiSource);
-            pqPiDest = vX.VAdd(finalQiDest);
+            pqPiSource = vX.VAdd(finalSource);
+            pqPiDest = vX.VAdd(finalDest);
 
             // Casting truncates toward zero, so -0.5 becomes 0 and passes the bounds check below.
             sx = (int)pqPiSource.x;
@@ -854,11 +854,11 @@ namespace Morph2
         // Destination share grows per frame. Example: 3 frames, blend 1.0 gives dest weights 0.5,
         // 1.0, 1.5 (25%, 50%, 75%). Blend 0.0 gives 0 and copies source colours only; one frame at
         // 1.0 is an even mix.
-        double dTemp1 = blend * (2*(n+1))/( double ) (numFrames + 1);
-        double dTemp2 = 2.0 - dTemp1;
+        double dDestinationWeight = blend * (2*(n+1))/(numFrames + 1);
+        double dSourceWeight = 2.0 - dDestinationWeight;
 
         this.Refresh();
-        imageMorph(n, numFrames, dTemp2, dTemp1);
+        imageMorph(n, numFrames, dSourceWeight, dDestinationWeight);
         // Frame files are named from the source path plus index, e.g. "a.jpg" gives "a.jpg1.jpg",
         // "a.jpg2.jpg"; playback and AVI export find them the same way.
         frmINT.SaveImage(frmSRC.sFilename + (n+1).ToString() + sImageExt);
